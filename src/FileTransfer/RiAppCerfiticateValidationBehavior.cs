@@ -27,6 +27,30 @@ namespace NetFileLib.Wcf.Client
   }
 
 
+  /// <summary>Makes the client validate the server's certificate with RiAppCertificateValidator.</summary>
+  public class RiAppCertificateValidationBehavior : IEndpointBehavior
+  {
+    public void AddBindingParameters(ServiceEndpoint endpoint, BindingParameterCollection bindingParameters)
+    {
+    }
+
+    public void ApplyClientBehavior(ServiceEndpoint endpoint, ClientRuntime clientRuntime)
+    {
+      ClientCredentials credentials = endpoint.Behaviors.Find<ClientCredentials>();
+      credentials.ServiceCertificate.Authentication.CertificateValidationMode = System.ServiceModel.Security.X509CertificateValidationMode.Custom;
+      credentials.ServiceCertificate.Authentication.CustomCertificateValidator = new RiAppCertificateValidator();
+    }
+
+    public void ApplyDispatchBehavior(ServiceEndpoint endpoint, EndpointDispatcher endpointDispatcher)
+    {
+    }
+
+    public void Validate(ServiceEndpoint endpoint)
+    {
+    }
+  }
+
+
   public class RiAppCertificateValidator : X509CertificateValidator
   {
     public const string RiServerCertificateSubject = "CN=RiServerCertificate";
