@@ -111,15 +111,15 @@ namespace NetFileLib.Wcf.Server
       List<RemoteFileInfo> fileInformation = new List<RemoteFileInfo>();
       foreach (string name in files)
       {
-        string fileName = GetFullName(name);
-        if (!File.Exists(fileName))
+        FileInfo fileInfo = new FileInfo(GetFullName(name));
+        if (!fileInfo.Exists)
           continue;
         RemoteFileInfo info = new RemoteFileInfo();
         info.FileName = name;
-        info.Length = new FileInfo(fileName).Length;
-        info.LastWriteTime = File.GetLastWriteTime(fileName);
+        info.Length = fileInfo.Length;
+        info.LastWriteTime = fileInfo.LastWriteTime;
         info.checksumPrinciple = ChecksumPrinciple.MD5;
-        info.checksum = ComputeChecksum(File.ReadAllBytes(fileName));
+        info.checksum = ComputeChecksum(File.ReadAllBytes(fileInfo.FullName));
         fileInformation.Add(info);
       }
       return fileInformation.ToArray();
