@@ -99,6 +99,19 @@ namespace NetFileLib.Tests
     }
 
     [Fact]
+    public void AFailedTransferIsReportedOnce()
+    {
+      int failures = 0;
+      FileTransferClient.FileTransferCompleteDelegate complete = (file, data, ok) => { if (!ok) Interlocked.Increment(ref failures); };
+      Directory.CreateDirectory(DataFile("folder"));
+      Assert.False(mClient.UploadFileWorker(LocalFile("folder.bin", 10), "folder", complete, null));
+      Assert.False(mClient.UploadFileWorker(Path.Combine(mServer.mFolder, "absent.bin"), "absent.bin", complete, null));
+      Assert.False(mClient.DownloadFileWorker("folder.bin", Path.Combine(LocalFile("file.bin", 10), "folder.bin"), complete, null));
+      Thread.Sleep(1000);
+      Assert.Equal(3, failures);
+    }
+
+    [Fact]
     public void FileInformationDescribesTheFilesThatExist()
     {
       File.Copy(LocalFile("info.bin", 1234), DataFile("info.bin"));

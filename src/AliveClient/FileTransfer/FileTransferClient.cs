@@ -206,7 +206,7 @@ namespace NetFileLib.Wcf.Client
           lock (mSyncObj)
           {
             if (!File.Exists(localFileName))
-              return false;
+              break;
 
             FileInfo fileInfo = new FileInfo(localFileName);
 
@@ -272,7 +272,7 @@ namespace NetFileLib.Wcf.Client
                   // This will be more efficient since the file transfer service on the server can give priority to each client waiting in a queue.
                   // For the present, the server will just battle the clients against each other by lottery with just a "try again" message after about 100 ms.
                   if(!result.WaitAndTryAgain)
-                    break;
+                    throw new IOException("The server refused the upload");
                   if(remoteTries > 200)
                     throw new TimeoutException("Server not responding");
                   remoteTries++;
@@ -292,14 +292,13 @@ namespace NetFileLib.Wcf.Client
         { 
           ClientWarningManager.get().reportException(e, "Exception when trying to UploadFile in FileTransferClient: " + e.ToString());
           AddProgressMessage(TransferDirection.UPLOAD, remoteFileName, 0, 0);
-
-          if (transferComplete != null)
-            transferComplete.BeginInvoke(remoteFileName, data, false, null, null);
           
           continue;
         }
       }
 
+      if (transferComplete != null)
+        transferComplete.BeginInvoke(remoteFileName, data, false, null, null);
       return false;
     }
 
@@ -506,11 +505,10 @@ namespace NetFileLib.Wcf.Client
 
           AddProgressMessage(TransferDirection.DOWNLOAD, remoteFileName, 0, 0);
         }
-
-        if (transferComplete != null)
-          transferComplete.BeginInvoke(remoteFileName, data, false, null, null);
       }// End for number of tries
 
+      if (transferComplete != null)
+        transferComplete.BeginInvoke(remoteFileName, data, false, null, null);
       return false;
     }
 
