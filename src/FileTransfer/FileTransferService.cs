@@ -12,6 +12,8 @@ namespace NetFileLib.Wcf.Server
   {
     string mDataFolder;
     RemoteFileInfo mPendingUpload = null;
+    DateTime mPendingUploadTime;
+    static TimeSpan sPendingUploadTimeout = TimeSpan.FromMinutes(10); // WCF's default receive timeout, after which a silent client's session is over
     Object mSyncObj = new Object();
 
     public FileTransferService(string dataFolder)
@@ -31,10 +33,14 @@ namespace NetFileLib.Wcf.Server
       UploadResult result = new UploadResult();
       lock (mSyncObj)
       {
-        result.GoAhead = (mPendingUpload == null);
+        // A client that got the go-ahead but sent no stream within the timeout has gone, or failed.
+        result.GoAhead = (mPendingUpload == null || DateTime.UtcNow - mPendingUploadTime > sPendingUploadTimeout);
         result.WaitAndTryAgain = !result.GoAhead;
         if (result.GoAhead)
+        {
           mPendingUpload = remoteFileInfo;
+          mPendingUploadTime = DateTime.UtcNow;
+        }
       }
       return result;
     }
@@ -129,7 +135,7 @@ namespace NetFileLib.Wcf.Server
     string GetFullName(string name)
     {
       string fullName = Path.GetFullPath(Path.Combine(mDataFolder, name.Replace('\\', Path.DirectorySeparatorChar)));
-      if (!fullName.StartsWith(mDataFolder + Path.DirectorySeparatorChar))
+      if (!fullName.StartsWith(mDataFolder.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar))
         throw CreateFault("The file is not in the data folder: " + name);
       return fullName;
     }

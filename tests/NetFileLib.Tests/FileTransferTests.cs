@@ -120,6 +120,7 @@ namespace NetFileLib.Tests
       Assert.Equal(1234, infos[0].Length);
       Assert.Equal(File.GetLastWriteTime(DataFile("info.bin")), infos[0].LastWriteTime);
       Assert.Equal(16, infos[0].checksum.Length);
+      Assert.Single(new FileTransferService(mServer.mDataFolder + Path.DirectorySeparatorChar).GetFileInformation(new string[] { "info.bin" }));
     }
 
     [Fact]
