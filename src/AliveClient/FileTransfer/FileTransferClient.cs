@@ -234,8 +234,8 @@ namespace NetFileLib.Wcf.Client
                 }
               }
 
-              Stream progressStream = new StreamWithProgress(fileStream);
-              ((StreamWithProgress)progressStream).ProgressChanged += new EventHandler<StreamWithProgress.ProgressChangedEventArgs>(UploadProgressChanged);
+              StreamWithProgress progressStream = new StreamWithProgress(fileStream);
+              progressStream.ProgressChanged += new EventHandler<StreamWithProgress.ProgressChangedEventArgs>(UploadProgressChanged);
               
               // In the new FileTransferService it is the server that tells us to go ahead or wait - and also if we want to retransmit the file since the checksum didn't match.
               int remoteTries = 0;
@@ -363,10 +363,10 @@ namespace NetFileLib.Wcf.Client
               downloadRequest.checksum = null;
 
               // Is the file name recently uploaded?
-              string str = downloadRequest.FileName.Substring(downloadRequest.FileName.LastIndexOf("\\") + 1).ToLower();
+              string fileName = downloadRequest.FileName.Substring(downloadRequest.FileName.LastIndexOf("\\") + 1).ToLower();
               foreach (UploadedFile uploadedFile in uploadedFiles)
               {
-                if (uploadedFile.FileName == str)
+                if (uploadedFile.FileName == fileName)
                 {
                   downloadRequest.Length = uploadedFile.Length;
                   break;
@@ -525,8 +525,7 @@ namespace NetFileLib.Wcf.Client
     {
       try
       {
-        bool success = mFileTransferServiceProxy.RenameFile(name, newName);
-        return success;
+        return mFileTransferServiceProxy.RenameFile(name, newName);
       }
       catch (FaultException<FileException> e)
       {
